@@ -85,6 +85,16 @@ internal sealed class EffortlessConfigurationRegistry(
         return locator;
     }
 
+    public async Task RemoveConfigurationUnitAsync(ConfigurationUnitLocator locator)
+    {
+        // Only a unit that was registered is announced as Removed.
+        if (_unitDictionary.TryRemove(locator, out var localUnit))
+        {
+            await _messenger.SendAsync(new ConfigurationChangedContract.Event(localUnit.Descriptor,
+                ConfigurationUnitEvent.Removed));
+        }
+    }
+
     public async Task AddStatusReporter(IStatusReporter statusReporter)
     {
         statusReporter.TriggerStatusChanged += StatusReporterStatusChanged;

@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using CynoDex.Configuration.Api;
-using CynoDex.Configuration.Api.Conventions;
 using CynoDex.Configuration.Configurations;
 using CynoDex.Configuration.Features;
 

@@ -149,9 +149,20 @@ internal sealed partial class MessengerListenerService : IHostedService
         _logger.LogDebug("Received broadcast configuration list request");
 
         return new ConfigurationListContract.Response(
-            App: _registry.Application,
+            Application: _registry.Application,
             Units: units,
             Status: status);
+    }
+
+    // ConfigurationSchemaContract
+    private ValueTask<ConfigurationSchemaContract.Response> HandleConfigurationSchemaRequest(
+        ConfigurationSchemaContract.Request request)
+    {
+        _logger.LogDebug("Received configuration schema request");
+
+        // Like a read, an unknown locator returns a null schema instead of raising an error.
+        _registry.LocalConfigurationUnits.TryGetValue(request.Locator, out var configurationUnit);
+        return ValueTask.FromResult(new ConfigurationSchemaContract.Response(configurationUnit?.Source.Schema!));
     }
 
     // ConfigurationReadContract
@@ -202,7 +213,7 @@ internal sealed partial class MessengerListenerService : IHostedService
                         validate = ValidationResult.Valid;
                         break;
                     case ModifyResult.Error error:
-                        validate = new ValidationResult(false, error.ErrorMessage);
+                        validate = new ValidationResult(false, error.Message);
                         break;
                     default:
                         throw new IndexOutOfRangeException("ModifyResult");

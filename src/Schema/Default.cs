@@ -8,6 +8,10 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
+using DescriptionAttribute = System.ComponentModel.DescriptionAttribute;
+using MaxLengthAttribute = System.ComponentModel.DataAnnotations.MaxLengthAttribute;
+using MinLengthAttribute = System.ComponentModel.DataAnnotations.MinLengthAttribute;
+using RequiredAttribute = System.ComponentModel.DataAnnotations.RequiredAttribute;
 
 namespace CynoDex.Configuration.Schema;
 

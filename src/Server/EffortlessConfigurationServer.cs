@@ -182,7 +182,7 @@ namespace CynoDex.Configuration.Server
 
         public async Task<IReadOnlyCollection<ConfigurationAppUnits>> FetchAllConfigurationAppsAsync()
         {
-            var responseCollection = await _messenger.AskAsync(new ConfigurationListContract.Request(FetchUnits: true));
+            var responseCollection = await _messenger.AskAsync(new ConfigurationListContract.Request(GetUnits: true));
             lock (_lock)
             {
                 // Apps first seen here are added to the table with Empty status and without an
@@ -197,7 +197,7 @@ namespace CynoDex.Configuration.Server
         public async Task<ConfigurationAppUnits?> FindAppAsync(ConfigurationAppLocator locator)
         {
             // Scoped to one locator, and only the first reply is used.
-            var response = await _messenger.AskAsync(locator.CreateScope(ConfigurationListContract.Topic), new ConfigurationListContract.Request(FetchUnits: true))
+            var response = await _messenger.AskAsync(locator.CreateScope(ConfigurationListContract.Topic), new ConfigurationListContract.Request(GetUnits: true))
                 .FirstOrDefaultResponse();
             if (response is null)
             {

@@ -3,8 +3,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using CynoDex.Configuration.Api;
 using CynoDex.Configuration.Client;
-using CynoDex.Configuration.Client.Editing;
-using CynoDex.Configuration.Client.Json;
 using CynoDex.Configuration.Msg;
 using eMessenger;
 using Json.Patch;

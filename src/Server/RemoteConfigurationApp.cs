@@ -35,7 +35,7 @@ namespace CynoDex.Configuration.Server
         public async Task<IReadOnlyCollection<IRemoteConfigurationUnit>> FetchConfigurationUnitsAsync()
         {
             // Units from all replies are combined, and every reply is expected to carry units.
-            var responseCollection = await _messenger.AskAsync(GetScopedTopic(ConfigurationListContract.Topic), new ConfigurationListContract.Request(FetchUnits: true));
+            var responseCollection = await _messenger.AskAsync(GetScopedTopic(ConfigurationListContract.Topic), new ConfigurationListContract.Request(GetUnits: true));
             var remoteUnitLocators = responseCollection.SelectMany(response => response.Units!.Value)
                 .Select(unit => new RemoteConfigurationUnit(unit, _messenger))
                 .ToArray();
@@ -45,7 +45,7 @@ namespace CynoDex.Configuration.Server
         public async Task<string> Trigger(string feature, string? parameter = null)
         {
             var results = await _messenger.AskAsync(GetScopedTopic(AppFeatureTriggerContract.Topic), new AppFeatureTriggerContract.Request(
-                FeatureId: feature,
+                Feature: feature,
                 Parameter: parameter));
             // Only the first reply counts.
             var result = results.FirstOrDefault();

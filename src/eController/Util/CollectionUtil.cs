@@ -112,6 +112,11 @@ internal static class CollectionUtil
         return modified;
     }
 
+    /// <summary>
+    /// Joins the items with the separator, e.g. ["a", "b"] with "," gives "a,b".
+    /// </summary>
+    public static string Join(this IEnumerable<string> items, string separator) => string.Join(separator, items);
+
     public static ValueTask<bool> DiffAsync<T>(IReadOnlyCollection<T> current, IReadOnlyCollection<T> target, Func<T, ValueTask> onAdd, Func<T, ValueTask> onRemove)
         => DiffByKeyAsync(current, target, onAdd, onRemove, static x => x, static x => x);
 
