@@ -69,13 +69,15 @@ public static class HostBuilderExtensions
         // only to read the econfig keys.
         var config = configurationBuilder as ConfigurationManager ?? configurationBuilder.Build();
         var environment = config[HostDefaults.EnvironmentKey] ?? Environments.Production;
-        var applicationType = config["econfig-apptype"];
-        var profile = config["econfig-profile"];
-        string? root = config["econfig-root"];
-        var appsetting = config["econfig-appsettings"];
+        // Environment variables arrive without their prefix, e.g. ECONFIG_APPTYPE as "APPTYPE".
+        string? Read(string key) => config[key] ?? config[key["econfig-".Length..]];
+        var applicationType = Read("econfig-apptype");
+        var profile = Read("econfig-profile");
+        string? root = Read("econfig-root");
+        var appsetting = Read("econfig-appsettings");
 
         //Debug string
-        string? displayName = config["econfig-displayname"];
+        string? displayName = Read("econfig-displayname");
 
         var registry = new EffortlessSetup
         {

@@ -1,3 +1,4 @@
+using CynoDex.Configuration.Client;
 using CynoDex.Configuration.DependencyInjection;
 using CynoDex.Configuration.Hosting;
 using CynoDex.Configuration.Server;
@@ -27,20 +28,35 @@ public sealed class Hosts : IAsyncDisposable
     }
 
     public async Task<IHost> StartApp(Action<EffortlessSetup>? setup = null,
-        Dictionary<string, string?>? config = null, Action<IServiceCollection>? services = null)
+        Dictionary<string, string?>? config = null, Action<IServiceCollection>? services = null,
+        Action<IHostBuilder>? build = null)
     {
-        var host = new HostBuilder()
+        var builder = new HostBuilder()
             .ConfigureHostConfiguration(x => x.AddInMemoryCollection(config ?? []))
             .UseEffortlessConfiguration(setup)
             .ConfigureServices(x =>
             {
                 x.AddSingleton<IMessenger>(new Messenger(Bus)).AddSingleton<MessagingContext>();
                 services?.Invoke(x);
-            })
-            .Build();
+            });
+        build?.Invoke(builder);
+        var host = builder.Build();
         _hosts.Add(host);
         await host.StartAsync();
         return host;
+    }
+
+    /// <summary>
+    /// Collects what is sent on the topic from now on.
+    /// </summary>
+    public List<TEvent> Listen<TEvent>(string topic)
+    {
+        var events = new List<TEvent>();
+        _ = new Messenger(Bus).ListenAsync<TEvent>(topic, x =>
+        {
+            lock (events) events.Add(x);
+        });
+        return events;
     }
 
     public async Task<IEffortlessConfigurationServer> StartServer()
@@ -52,6 +68,9 @@ public sealed class Hosts : IAsyncDisposable
         await host.StartAsync();
         return host.Services.GetRequiredService<IEffortlessConfigurationServer>();
     }
+
+    public static IEffortlessConfigurationRegistry Registry(IHost app)
+        => app.Services.GetRequiredService<IEffortlessConfigurationRegistry>();
 
     public async ValueTask DisposeAsync()
     {
