@@ -71,7 +71,7 @@ public sealed class JsonFileConfigurationSource : ValidatedConfigurationSource
         }
         else
         {
-            using var fs = new FileStream(_filePath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None);
+            using var fs = new FileStream(_filePath, FileMode.Create, FileAccess.Write, FileShare.None);
             WriteJsonCore(fs, jsonNode);
         }
     }
