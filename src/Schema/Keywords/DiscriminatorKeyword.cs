@@ -64,9 +64,8 @@ public sealed class DiscriminatorKeyword : IJsonSchemaKeyword
 
         public override void Write(Utf8JsonWriter writer, DiscriminatorKeyword value, JsonSerializerOptions options)
         {
-            // Writes the keyword name followed by the value object, giving "discriminator":
-            // {"propertyName": ...}.
-            writer.WritePropertyName(NAME);
+            // Writes only the value object, {"propertyName": ...}; the schema's converter writes
+            // the keyword name before it.
             JsonSerializer.Serialize(writer, new DiscriminatorJson() { PropertyName = value.Property }, options);
         }
     }
