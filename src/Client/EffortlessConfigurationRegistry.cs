@@ -24,7 +24,7 @@ internal sealed class EffortlessConfigurationRegistry(
     private readonly ConcurrentDictionary<ConfigurationUnitLocator, LocalConfigurationUnit> _unitDictionary =
         new();
 
-    private readonly ConcurrentBag<IStatusReporter> _statusReporters = new();
+    private ImmutableList<IStatusReporter> _statusReporters = [];
     private readonly ConcurrentDictionary<string, IEffortlessFeatureHandler> _featureDictionary = new();
 
     public ConfigurationAppDescriptor Application { get; } = new(
@@ -98,15 +98,15 @@ internal sealed class EffortlessConfigurationRegistry(
     public async Task AddStatusReporter(IStatusReporter statusReporter)
     {
         statusReporter.TriggerStatusChanged += StatusReporterStatusChanged;
-        _statusReporters.Add(statusReporter);
+        ImmutableInterlocked.Update(ref _statusReporters, x => x.Add(statusReporter));
         await SendAppStatusChanged();
     }
 
     public async Task RemoveStatusReporter(IStatusReporter statusReporter)
     {
-        if (_statusReporters.TryTake(out var reporter))
+        if (ImmutableInterlocked.Update(ref _statusReporters, x => x.Remove(statusReporter)))
         {
-            reporter.TriggerStatusChanged -= StatusReporterStatusChanged;
+            statusReporter.TriggerStatusChanged -= StatusReporterStatusChanged;
             await SendAppStatusChanged();
         }
     }
