@@ -30,6 +30,14 @@ public record ConfigurationAppStatus(
     public bool IsOffline => Features.Contains(Offline.Features[0]);
     
     public bool IsShuttingDown => Features.Contains(Shutdown.Features[0]);
+
+    /// <summary>
+    /// Compares the contents, as ImmutableArray alone compares by reference.
+    /// </summary>
+    public virtual bool Equals(ConfigurationAppStatus? other) =>
+        other is not null && Informations.SequenceEqual(other.Informations) && Features.SequenceEqual(other.Features);
+
+    public override int GetHashCode() => HashCode.Combine(Informations.Length, Features.Length);
 }
 
 public readonly record struct ConfigurationAppStatusBit(

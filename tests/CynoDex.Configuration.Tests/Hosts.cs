@@ -1,8 +1,11 @@
+using CynoDex.Configuration.Api;
 using CynoDex.Configuration.Client;
 using CynoDex.Configuration.DependencyInjection;
 using CynoDex.Configuration.Hosting;
+using CynoDex.Configuration.Msg;
 using CynoDex.Configuration.Server;
 using eMessenger;
+using eMessenger.Network;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -66,7 +69,18 @@ public sealed class Hosts : IAsyncDisposable
             .Build();
         _hosts.Add(host);
         await host.StartAsync();
-        return host.Services.GetRequiredService<IEffortlessConfigurationServer>();
+        var server = host.Services.GetRequiredService<IEffortlessConfigurationServer>();
+
+        // The server starts listening in the background: a probe app is sent until it is tracked.
+        var messenger = new Messenger(Bus);
+        var probe = new ConfigurationAppDescriptor(new(new PeerUid(Guid.NewGuid())), "Probe", "Test", "default", "1", "/");
+        for (var i = 0; i < 500 && server.ConfigurationApps.Count == 0; i++)
+        {
+            await messenger.SendAsync(new AppStatusChangedContract.Event(probe, ConfigurationAppStatus.Empty));
+            await Task.Delay(10);
+        }
+        await messenger.SendAsync(new AppStatusChangedContract.Event(probe, ConfigurationAppStatus.Shutdown));
+        return server;
     }
 
     public static IEffortlessConfigurationRegistry Registry(IHost app)
