@@ -82,7 +82,7 @@ public sealed class JsonFileSourceTests : IDisposable
         var source = (JsonFileConfigurationSource)Create(Path("unit.json"));
         source.Subsection = "A:B";
 
-        Assert.True((await source.WriteSettingsFromJson(new JsonObject { ["Port"] = 20 })).IsValid);
+        Assert.True((await source.WriteSettingsFromJson(new JsonObject { ["Port"] = 20 }))!.IsValid);
 
         Assert.Equal("""{"Other":1,"A":{"Kept":2,"B":{"Port":20}}}""", (await source.ReadSettingsToJson()).ToJsonString());
     }
