@@ -73,8 +73,11 @@ public class ServerTests
         var stays = await StartApp(hosts, "stays", x => x.AddSingleton<IStatusReporter>(reporter));
         var silent = await StartApp(hosts, "silent");
         var events = Events(server);
-        var dropped = new TaskCompletionSource();
-        server.OnAppStatusChanged += (_, x) => dropped.TrySetResult();
+        var dropped = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        server.OnAppStatusChanged += (_, x) =>
+        {
+            if (x.IsShuttingDown) dropped.TrySetResult();
+        };
 
         // The silent app stops answering without a shutdown notice; the poll comes within 10 seconds.
         await silent.Services.GetServices<IHostedService>().OfType<MessengerListenerService>().Single().StopAsync(default);
