@@ -76,7 +76,7 @@ public sealed class JsonFileConfigurationSource : ValidatedConfigurationSource
         }
     }
 
-    private static (JsonNode ParsedJson, JsonNode RelevantJson) ReadJsonCore(FileStream stream)
+    private (JsonNode ParsedJson, JsonNode RelevantJson) ReadJsonCore(FileStream stream)
     {
         ArgumentNullException.ThrowIfNull(stream);
 
@@ -85,11 +85,14 @@ public sealed class JsonFileConfigurationSource : ValidatedConfigurationSource
         if (stream.Length == 0)
         {
             var jsonObject = new JsonObject();
-            return (jsonObject, jsonObject);
+            return (jsonObject, Subsection == null ? jsonObject : new JsonObject());
         }
 
         var node = JsonNode.Parse(stream, documentOptions: JsonDocumentOptions)!;
-        return (node, node);
+        // With a Subsection, the relevant part is a copy of the node at its path (an empty object
+        // where the file has none yet); the modify path sets it back under that path.
+        return (node, Subsection == null ? node
+            : Subsection.Split(':').Aggregate((JsonNode?)node, (parent, key) => parent?[key])?.DeepClone() ?? new JsonObject());
     }
 
     private void WriteJsonCore(FileStream stream, JsonNode nodeToWrite)

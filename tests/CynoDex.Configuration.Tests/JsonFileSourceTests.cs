@@ -84,7 +84,10 @@ public sealed class JsonFileSourceTests : IDisposable
 
         Assert.True((await source.WriteSettingsFromJson(new JsonObject { ["Port"] = 20 }))!.IsValid);
 
-        Assert.Equal("""{"Other":1,"A":{"Kept":2,"B":{"Port":20}}}""", (await source.ReadSettingsToJson()).ToJsonString());
+        Assert.Equal("""{"Port":20}""", (await source.ReadSettingsToJson()).ToJsonString());
+        Assert.IsType<ModifyResult.Ok>(await ((IEffortlessConfigurationSource)source).ModifySettings(ReplacePort(30)));
+
+        Assert.Equal("""{"Other":1,"A":{"Kept":2,"B":{"Port":30}}}""", JsonNode.Parse(File.ReadAllText(Path("unit.json")))!.ToJsonString());
     }
 
     [Fact]
