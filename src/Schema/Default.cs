@@ -107,16 +107,16 @@ internal sealed class RangeAttributeHandler : IAttributeHandler<RangeAttribute>
     }
 
     /// <summary>
-    /// int and long convert exactly. double and float casts throw OverflowException outside
-    /// decimal's range. Anything else is parsed from its string form, so "5" gives 5 and null or
-    /// "abc" gives null.
+    /// int and long convert exactly. A double or float outside decimal's range, such as
+    /// double.MaxValue, gives null, so the bound is left out. Anything else is parsed from its
+    /// string form, so "5" gives 5 and null or "abc" gives null.
     /// </summary>
     internal static decimal? ToDecimal(object number) => number switch
     {
         int val => val,
         long val => val,
-        double val => (decimal)val,
-        float val => (decimal)val,
+        double val => val is > (double)decimal.MinValue and < (double)decimal.MaxValue ? (decimal)val : null,
+        float val => val is > (float)decimal.MinValue and < (float)decimal.MaxValue ? (decimal)val : null,
         _ => decimal.TryParse(number?.ToString(), out var result) ? result : null,
     };
 }

@@ -33,6 +33,9 @@ public class SchemaTests
         public required string Key { get; set; }
 
         public TimeSpan Delay { get; set; }
+
+        [Range(0, double.MaxValue)]
+        public double Amount { get; set; }
     }
 
     private static JsonNode Generate() =>
@@ -53,6 +56,7 @@ public class SchemaTests
         Assert.Equal("email", (string)properties["Mail"]!["format"]!);
         Assert.Equal("uri", (string)properties["Site"]!["format"]!);
         Assert.Equal("humantimespan", (string)properties["Delay"]!["format"]!);
+        Assert.Equal((0, null), ((int)properties["Amount"]!["minimum"]!, properties["Amount"]!["maximum"]));
         Assert.Equal(["Name", "Key"], schema["required"]!.AsArray().Select(x => (string)x!));
     }
 
