@@ -143,9 +143,10 @@ public static class HostBuilderExtensions
         }
         else if (appsetting is not null)
         {
-            // The paths are separated by semicolons, as in "a.json;b.json"; duplicates are added
-            // only once because the dictionary keys compare paths with the file system comparer.
-            var autoPaths = appsetting.Split(';');
+            // The paths are separated by semicolons, as in "a.json;b.json", and empty entries are
+            // skipped; duplicates are added only once because the dictionary keys compare paths
+            // with the file system comparer.
+            var autoPaths = appsetting.Split(';', StringSplitOptions.RemoveEmptyEntries);
             foreach (var autoPath in autoPaths)
             {
                 //Other check should handle changes on the file

@@ -47,7 +47,7 @@ public class HostSetupTests
 
         var app = await hosts.StartApp(config: new()
         {
-            [EffortlessKeys.Appsettings] = $"{first};{second};{Path.Combine(hosts.Root, "missing.json")}",
+            [EffortlessKeys.Appsettings] = $"{first};{second};;{Path.Combine(hosts.Root, "missing.json")};",
         });
 
         var configuration = app.Services.GetRequiredService<IConfiguration>();
