@@ -8,6 +8,7 @@ using CynoDex.Configuration.Configurations;
 using CynoDex.Configuration.DependencyInjection;
 using CynoDex.Configuration.Features;
 using CynoDex.Configuration.Msg;
+using Microsoft.Extensions.Logging;
 
 namespace CynoDex.Configuration.Client;
 
@@ -18,7 +19,7 @@ namespace CynoDex.Configuration.Client;
 internal sealed class EffortlessConfigurationRegistry(
     IMessenger messenger,
     MessagingContext messagingContext, EffortlessSetup registryConfiguration,
-    ConfigurationSourceFactory factory) : IEffortlessConfigurationRegistry
+    ConfigurationSourceFactory factory, ILogger<EffortlessConfigurationRegistry> logger) : IEffortlessConfigurationRegistry
 {
     private readonly IMessenger _messenger = messenger;
     private readonly ConcurrentDictionary<ConfigurationUnitLocator, LocalConfigurationUnit> _unitDictionary =
@@ -113,11 +114,18 @@ internal sealed class EffortlessConfigurationRegistry(
 
     /// <summary>
     /// async void matches the event handler signature, so exceptions here are not observed by the
-    /// caller.
+    /// caller; they are logged, as one thrown from async void would end the process.
     /// </summary>
     private async void StatusReporterStatusChanged(object? sender, EventArgs e)
     {
-        await SendAppStatusChanged();
+        try
+        {
+            await SendAppStatusChanged();
+        }
+        catch (Exception ex)
+        {
+            logger.LogError(ex, "Error while sending the status");
+        }
     }
 
     public async Task AddFeatureHandler(IEffortlessFeatureHandler featureHandler)

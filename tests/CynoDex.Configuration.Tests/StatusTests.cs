@@ -15,9 +15,13 @@ public class StatusTests
 
         public event EventHandler? TriggerStatusChanged;
 
+        public bool Fails { get; set; }
+
         public void Raise() => TriggerStatusChanged?.Invoke(this, EventArgs.Empty);
 
-        public Task<IEnumerable<ConfigurationAppStatusBit>> GetStatusAsync() => Task.FromResult<IEnumerable<ConfigurationAppStatusBit>>([Bit]);
+        public Task<IEnumerable<ConfigurationAppStatusBit>> GetStatusAsync() => Fails
+            ? throw new InvalidOperationException("No status")
+            : Task.FromResult<IEnumerable<ConfigurationAppStatusBit>>([Bit]);
     }
 
     [Fact]
@@ -34,6 +38,23 @@ public class StatusTests
         Assert.Equal(3, events.Count);
         Assert.Equal(reporter.Bit, Assert.Single(events[1].Status.Informations));
         Assert.True(events[2].Status.IsShuttingDown);
+    }
+
+    [Fact]
+    public async Task A_reporter_that_fails_on_a_change_stops_no_later_status()
+    {
+        await using var hosts = new Hosts();
+        var reporter = new Reporter("disk low");
+        await hosts.StartApp(services: x => x.AddSingleton<IStatusReporter>(reporter));
+        var events = hosts.Listen<AppStatusChangedContract.Event>(AppStatusChangedContract.Topic);
+
+        reporter.Fails = true;
+        // As from a reporter's timer: on a pool thread, with no synchronization context.
+        await Task.Run(reporter.Raise);
+        reporter.Fails = false;
+        reporter.Raise();
+
+        Assert.Equal(reporter.Bit, Assert.Single(Assert.Single(events).Status.Informations));
     }
 
     [Fact]
