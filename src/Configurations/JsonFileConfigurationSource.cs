@@ -105,6 +105,7 @@ public sealed class JsonFileConfigurationSource : ValidatedConfigurationSource
         catch (Exception e)
         {
             _logger.LogError(e, "Error writing configuration");
+            throw;
         }
     }
 

@@ -44,6 +44,8 @@ public sealed class JsonFileSourceTests : IDisposable
         Assert.IsType<ModifyResult.Ok>(await source.ModifySettings(ReplacePort(30)));
 
         Assert.Equal("""{"Port":30}""", (await source.ReadSettingsToJson()).ToJsonString());
+        // NaN has no JSON form, so the write fails and says so.
+        await Assert.ThrowsAsync<ArgumentException>(() => source.WriteSettingsFromJson(new JsonObject { ["Ratio"] = double.NaN }));
     }
 
     [Theory]
