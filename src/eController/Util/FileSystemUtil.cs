@@ -37,7 +37,7 @@ internal static class FileSystemUtil
     public static void CopyRecursive(DirectoryInfo source, DirectoryInfo target, bool overwrite = false)
     {
         // A directory is never copied onto itself.
-        if (string.Equals(source.FullName, target.FullName, StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(source.FullName, target.FullName, StringComparison))
         {
             return;
         }
