@@ -71,13 +71,13 @@ public static class HostBuilderExtensions
         var environment = config[HostDefaults.EnvironmentKey] ?? Environments.Production;
         // Environment variables arrive without their prefix, e.g. ECONFIG_APPTYPE as "APPTYPE".
         string? Read(string key) => config[key] ?? config[key["econfig-".Length..]];
-        var applicationType = Read("econfig-apptype");
-        var profile = Read("econfig-profile");
-        string? root = Read("econfig-root");
-        var appsetting = Read("econfig-appsettings");
+        var applicationType = Read(EffortlessKeys.AppType);
+        var profile = Read(EffortlessKeys.Profile);
+        string? root = Read(EffortlessKeys.Root);
+        var appsetting = Read(EffortlessKeys.Appsettings);
 
         //Debug string
-        string? displayName = Read("econfig-displayname");
+        string? displayName = Read(EffortlessKeys.DisplayName);
 
         var registry = new EffortlessSetup
         {
@@ -136,7 +136,7 @@ public static class HostBuilderExtensions
         {
             root = Path.GetFullPath(root);
 
-            RegisterJsonSource("global.json");
+            RegisterJsonSource(EffortlessSetup.GlobalFileName);
             RegisterJsonSource(EffortlessSetup.GetGlobalFileNameForProfile(registry.Profile));
             RegisterJsonSource(EffortlessSetup.GetAppsettingsFileName(registry.ApplicationType, registry.Environment));
             RegisterJsonSource(EffortlessSetup.GetAppsettingsFileNameForProfile(registry.ApplicationType, registry.Environment, registry.Profile));
