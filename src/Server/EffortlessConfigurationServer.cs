@@ -154,10 +154,10 @@ namespace CynoDex.Configuration.Server
                 // of the old handle keep the old descriptor.
                 if (activeAppHandle.Descriptor != application)
                 {
-                    // Removed first so FindOrCreateAppAsync builds a new handle instead of
+                    // Removed first so FindOrCreateApp builds a new handle instead of
                     // returning the old one.
                     _activeApps.Remove(activeAppHandle.Descriptor.Locator);
-                    activeAppHandle = FindOrCreateAppAsync(application, status);
+                    activeAppHandle = FindOrCreateApp(application, status);
                     hasChanged = true;
                 }
                 else if (activeAppHandle.Status != status)
@@ -167,7 +167,7 @@ namespace CynoDex.Configuration.Server
             }
             else
             {
-                activeAppHandle = FindOrCreateAppAsync(application, status);
+                activeAppHandle = FindOrCreateApp(application, status);
                 hasChanged = true;
             }
             if (activeAppHandle is not null && hasChanged)
@@ -213,7 +213,7 @@ namespace CynoDex.Configuration.Server
         /// Caller must hold _lock. An existing entry is never replaced, and status applies only
         /// when a new handle is created.
         /// </summary>
-        private RemoteConfigurationApp FindOrCreateAppAsync(ConfigurationAppDescriptor descriptor, ConfigurationAppStatus? status = null)
+        private RemoteConfigurationApp FindOrCreateApp(ConfigurationAppDescriptor descriptor, ConfigurationAppStatus? status = null)
         {
             if (!_activeApps.TryGetValue(descriptor.Locator, out var remoteApp))
             {
@@ -226,9 +226,9 @@ namespace CynoDex.Configuration.Server
 
         private ConfigurationAppUnits CreateAppUnits(ConfigurationAppDescriptor descriptor, ImmutableArray<ConfigurationUnitDescriptor> units, ConfigurationAppStatus? status = null)
         {
-            var appHandle = FindOrCreateAppAsync(descriptor, status);
-            var unitLocators = units.Select(CreateRemoteUnit).ToArray();
-            return new ConfigurationAppUnits(appHandle, unitLocators);
+            var appHandle = FindOrCreateApp(descriptor, status);
+            var remoteUnits = units.Select(CreateRemoteUnit).ToArray();
+            return new ConfigurationAppUnits(appHandle, remoteUnits);
         }
 
         /// <summary>

@@ -36,10 +36,10 @@ namespace CynoDex.Configuration.Server
         {
             // Units from all replies are combined, and every reply is expected to carry units.
             var responseCollection = await _messenger.AskAsync(GetScopedTopic(ConfigurationListContract.Topic), new ConfigurationListContract.Request(GetUnits: true));
-            var remoteUnitLocators = responseCollection.SelectMany(response => response.Units!.Value)
+            var remoteUnits = responseCollection.SelectMany(response => response.Units!.Value)
                 .Select(unit => new RemoteConfigurationUnit(unit, _messenger))
                 .ToArray();
-            return remoteUnitLocators;
+            return remoteUnits;
         }
 
         public async Task<string> Trigger(string feature, string? parameter = null)
