@@ -102,7 +102,6 @@ internal sealed partial class MessengerListenerService : IHostedService
     private async ValueTask<ConfigurationListContract.Response> HandleConfigurationListRequest(
         ConfigurationListContract.Request request)
     {
-        ConfigurationUnitLocator unitLocator;
         // Units stays null when GetUnits is false, so "not requested" can be told apart from an
         // empty result.
         ImmutableArray<ConfigurationUnitDescriptor>? units = null;
@@ -114,10 +113,8 @@ internal sealed partial class MessengerListenerService : IHostedService
                 _logger.LogDebug("Received configuration request for {Filter}", request.Filter);
                 // A filter without a locator, or with a locator this app does not host, yields an
                 // empty array rather than null.
-                if (request.Filter.UnitLocator is { } locatorFromCfg)
+                if (request.Filter.UnitLocator is { } unitLocator)
                 {
-                    unitLocator = locatorFromCfg;
-
                     if (_registry.LocalConfigurationUnits.TryGetValue(unitLocator,
                             out var configurationUnit))
                     {
@@ -125,8 +122,7 @@ internal sealed partial class MessengerListenerService : IHostedService
                     }
                 }
 
-                var finalUnits = units ?? ImmutableArray<ConfigurationUnitDescriptor>.Empty;
-                units = finalUnits;
+                units ??= ImmutableArray<ConfigurationUnitDescriptor>.Empty;
             }
             else
             {
@@ -178,8 +174,7 @@ internal sealed partial class MessengerListenerService : IHostedService
         }
 
         var json = await configurationUnit.Source.ReadSettingsToJson();
-        var response = new ConfigurationReadContract.Response(json);
-        return response;
+        return new ConfigurationReadContract.Response(json);
     }
 
     // ConfigurationWriteContract
@@ -202,7 +197,6 @@ internal sealed partial class MessengerListenerService : IHostedService
             // If a request carries both a patch and a full set, the patch wins and Set is ignored.
             if (request.Patch != null)
             {
-                ValidationResult validate;
                 var modifyResult = await configurationUnit.Source.ModifySettings(request.Patch);
 
                 // Any ModifyResult other than Ok or Error throws, and the catch below turns it
@@ -210,16 +204,14 @@ internal sealed partial class MessengerListenerService : IHostedService
                 switch (modifyResult)
                 {
                     case ModifyResult.Ok:
-                        validate = ValidationResult.Valid;
+                        result = ValidationResult.Valid;
                         break;
                     case ModifyResult.Error error:
-                        validate = new ValidationResult(false, error.Message);
+                        result = new ValidationResult(false, error.Message);
                         break;
                     default:
                         throw new IndexOutOfRangeException("ModifyResult");
                 }
-
-                result = validate;
             }
             else if (request.Set != null)
             {
