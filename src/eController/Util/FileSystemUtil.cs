@@ -5,7 +5,7 @@ internal static class FileSystemUtil
     /// <summary>
     /// Initializers run in textual order, so this must stay above the two members that read it.
     /// </summary>
-    public static bool IsCaseSensitiveFileSystem { get; } = IsCaseSensitiveFileSystemLazy();
+    public static bool IsCaseSensitiveFileSystem { get; } = DetectCaseSensitiveFileSystem();
 
     public static StringComparer StringComparer { get; } = (IsCaseSensitiveFileSystem ? StringComparer.Ordinal : StringComparer.OrdinalIgnoreCase);
 
@@ -15,7 +15,7 @@ internal static class FileSystemUtil
     /// Runs once at type initialization. If the temp directory resolves under both its upper- and
     /// lower-case spellings, the file system counts as case-insensitive.
     /// </summary>
-    private static bool IsCaseSensitiveFileSystemLazy()
+    private static bool DetectCaseSensitiveFileSystem()
     {
         var tempPath = Path.GetTempPath();
 
