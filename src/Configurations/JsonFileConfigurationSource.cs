@@ -149,7 +149,7 @@ public sealed class JsonFileConfigurationSource : ValidatedConfigurationSource
         var keys = sectionPathKey.Split(":", 2);
         if (keys is [var firstKey, var remainingKeys])
         {
-            if (existingNode[firstKey] is not {} obj)
+            if (existingNode[firstKey] is null)
             {
                 existingNode[firstKey] = new JsonObject();
             }
